@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.IO;
 using SpectrumAnalyzer.Core;
 using SpectrumAnalyzer.Services;
 
