@@ -2,5 +2,15 @@ using System.Windows;
 
 namespace SpectrumAnalyzer;
 
-/// <summary>The program's start: App.xaml opens the main window.</summary>
-public partial class App : Application;
+public partial class App : Application
+{
+    /// <summary>
+    /// Opens the main window from code: a relative StartupUri would be looked up at the root of
+    /// the assembly's resources, not in src/ beside App.xaml.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        new MainWindow().Show();
+    }
+}
