@@ -20,5 +20,5 @@ internal static class LedGridLayout
     /// 0 and, with at least as many columns as bands, the last shows the last band.
     /// </summary>
     public static int CellBand(int column, int columns, int bands) =>
-        Math.Min(bands - 1, column * bands / Math.Max(1, columns));
+        Math.Min(bands - 1, column * bands / columns);
 }
