@@ -64,8 +64,9 @@ public sealed class StereoLevelMeter : FrameworkElement
             // A marker at or near the -72 floor is not drawn.
             if (rms > -71)
             {
-                // On the integer pixel lattice, like the LED cells.
-                var y = Math.Round(_topPixels - rms / 72 * cellTravel);
+                // On the device-pixel lattice, like the LED cells: _topPixels is already snapped, so
+                // only the offset from it is rounded.
+                var y = _topPixels - Math.Round(rms / 72 * cellTravel);
                 drawing.DrawRectangle(_rms, null, new Rect((x - 3) / dpi.DpiScaleX,
                     y / dpi.DpiScaleY, (MeterWidth + 6) / dpi.DpiScaleX, 1 / dpi.DpiScaleY));
             }

@@ -266,7 +266,10 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         Display.Reset();
         IsStale = true;
         IsRunning = true;
-        await ReconcileAnalysisCoreAsync();
+        // An output that cannot be opened leaves nothing captured, so the stopped state is restored
+        // before the error goes on.
+        try { await ReconcileAnalysisCoreAsync(); }
+        catch { ResetStoppedPresentation(); throw; }
         UpdateStatus();
     }
 
