@@ -41,7 +41,7 @@ public static class PcmDecoder
         if (format.Channels == 2) return (left, right);
 
         const double inverseSquareRootTwo = 0.70710678;
-        const double sixChannelSurround = 0.31622777;
+        const double lowFrequencyWeight = 0.31622777;
         double sumLeft = left, sumRight = right;
         double weightLeft = 1, weightRight = 1;
         for (int channel = 2; channel < format.Channels; channel++)
@@ -51,7 +51,7 @@ public static class PcmDecoder
             // channels go left and odd ones go right at 0.5.
             if (channel is 2 or 3)
             {
-                double weight = channel == 2 ? inverseSquareRootTwo : sixChannelSurround;
+                double weight = channel == 2 ? inverseSquareRootTwo : lowFrequencyWeight;
                 sumLeft += sample * weight;
                 sumRight += sample * weight;
                 weightLeft += weight;

@@ -37,17 +37,16 @@ public sealed class SpectrumProcessor
         // An analysis runs at most about 60 times a second, with at least 256 samples between
         // frames; for example 48000 Hz gives a hop of 800.
         _hop = Math.Max(256, sampleRate / 60);
-        double sumSquared = 0;
+        double windowSum = 0;
         for (int index = 0; index < FftSize; index++)
         {
-            // Hann window over FftSize-1 intervals. The loop sums plain weights, so the variable
-            // name understates it; that sum is the coherent gain.
+            // Hann window over FftSize-1 intervals; the sum of its weights is the coherent gain.
             _window[index] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * index / (FftSize - 1));
-            sumSquared += _window[index];
+            windowSum += _window[index];
         }
         // With N·0.5 as the coherent gain, a full-scale sine peaks at (N/2·0.5·A)², and 4/S² times
         // that is A² = 1, or about 0 dB.
-        _normalization = 4.0 / (sumSquared * sumSquared); // 1 full-scale sine reads about 0 dBFS.
+        _normalization = 4.0 / (windowSum * windowSum); // 1 full-scale sine reads about 0 dBFS.
     }
 
     public void Push(float left, float right)
@@ -129,11 +128,11 @@ public sealed class SpectrumProcessor
         {
             // Bands are spaced logarithmically from 20 Hz to MaximumFrequency, with each edge at
             // 20·(max/20)^(band/128).
-            double ratioA = Math.Pow(MaximumFrequency / 20, band /
+            double lowRatio = Math.Pow(MaximumFrequency / 20, band /
                 (double)SpectrumFrame.BandCapacity);
-            double ratioB = Math.Pow(MaximumFrequency / 20, (band + 1) /
+            double highRatio = Math.Pow(MaximumFrequency / 20, (band + 1) /
                 (double)SpectrumFrame.BandCapacity);
-            double lowHz = 20 * ratioA, highHz = 20 * ratioB;
+            double lowHz = 20 * lowRatio, highHz = 20 * highRatio;
             double lowBin = lowHz * FftSize / SampleRate;
             double highBin = highHz * FftSize / SampleRate;
             double bandPower = 0;
