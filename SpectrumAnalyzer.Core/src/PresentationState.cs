@@ -58,8 +58,8 @@ public sealed class PresentationState
         // maximum, so 96 bars span about 1.33 bands each.
         for (int index = 0; index < BandCount; index++)
         {
-            double startPosition = index * 128.0 / BandCount;
-            double endPosition = (index + 1) * 128.0 / BandCount;
+            double startPosition = index * SpectrumFrame.BandCapacity / (double)BandCount;
+            double endPosition = (index + 1) * SpectrumFrame.BandCapacity / (double)BandCount;
             double peak = -120;
             for (int band = (int)startPosition;
                  band < Math.Ceiling(endPosition) && band < frame.Bands.Length; band++)

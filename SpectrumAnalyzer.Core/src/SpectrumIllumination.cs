@@ -4,13 +4,13 @@ namespace SpectrumAnalyzer.Core;
 public sealed class SpectrumIllumination
 {
     private float[] _retention = Array.Empty<float>();
-    private readonly double[] _previousPeaks = new double[128];
+    private readonly double[] _previousPeaks = new double[SpectrumFrame.BandCapacity];
 
     public int Bands { get; private set; }
     public int Rows { get; private set; }
     public double Activity { get; private set; }
     public ReadOnlySpan<float> Retention => _retention;
-    public double[] PeakAge { get; } = new double[128];
+    public double[] PeakAge { get; } = new double[SpectrumFrame.BandCapacity];
 
     /// <summary>
     /// A band count of 1–128 and at least one row are required; reallocation and reset happen only
@@ -18,7 +18,7 @@ public sealed class SpectrumIllumination
     /// </summary>
     public void Configure(int bands, int rows)
     {
-        if (bands is < 1 or > 128 || rows < 1)
+        if (bands is < 1 or > SpectrumFrame.BandCapacity || rows < 1)
             throw new ArgumentOutOfRangeException(nameof(bands));
         if (Bands == bands && Rows == rows) return;
 

@@ -162,7 +162,7 @@ public sealed class SpectrumPlot : FrameworkElement
     }
 
     private readonly StreamGeometry _average = new();
-    private readonly double[] _averageY = new double[128], _tangents = new double[128];
+    private readonly double[] _averageY = new double[SpectrumFrame.BandCapacity], _tangents = new double[SpectrumFrame.BandCapacity];
 
     private void BuildSurface()
     {
