@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SpectrumAnalyzer.Core;
 
@@ -23,8 +24,8 @@ internal sealed class SpectrumGlow
     private string _palette = "";
     private bool _empty = true;
 
-    public WriteableBitmap Bitmap { get; } = new(Width, Height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null);
-    public System.Windows.Media.Color AmbientColor { get; private set; } = System.Windows.Media.Color.FromRgb(65, 210, 225);
+    public WriteableBitmap Bitmap { get; } = new(Width, Height, 96, 96, PixelFormats.Pbgra32, null);
+    public Color AmbientColor { get; private set; } = Color.FromRgb(65, 210, 225);
 
     public SpectrumGlow()
     {
@@ -111,7 +112,7 @@ internal sealed class SpectrumGlow
         // The ambient colour is the level-weighted mean of the column colours. With no level it
         // falls back to the middle column's colour.
         ambient = accumulated > 0.001f ? ambient / accumulated : _colors[80];
-        AmbientColor = System.Windows.Media.Color.FromRgb((byte)(ambient.X * 255), (byte)(ambient.Y * 255), (byte)(ambient.Z * 255));
+        AmbientColor = Color.FromRgb((byte)(ambient.X * 255), (byte)(ambient.Y * 255), (byte)(ambient.Z * 255));
         for (int index = 0; index < _source.Length; index++) _source[index] += ambient * (float)(profile.Ambient * light.Activity) * _edge[index];
         for (int row = 0; row < Height; row++) for (int column = 0; column < Width; column++)
         {

@@ -16,7 +16,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     /// for its whole body, and the Core methods assume it is already held.
     /// </summary>
     private readonly SemaphoreSlim _operations = new(1, 1);
-    private SpectrumAnalyzer.Services.OutputDevice? _selectedDevice;
+    private OutputDevice? _selectedDevice;
     private bool _running;
     private bool _frozen;
     private bool _busy;
@@ -48,7 +48,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     public SpectrumFrame Frame { get; } = new(0);
     public PresentationState Display { get; } = new();
     public SignalGeneratorService Generator { get; } = new();
-    public ObservableCollection<SpectrumAnalyzer.Services.OutputDevice> Outputs { get; } = [];
+    public ObservableCollection<OutputDevice> Outputs { get; } = [];
     public int[] BandChoices { get; } = [31, 64, 96, 128];
     public int[] FrameChoices { get; } = [30, 60, 120];
     public string[] PaletteChoices { get; } = ["Aurora", "By level", "Amber", "Violet"];
@@ -160,7 +160,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         set { if (_settings.ShowHistory != value) { _settings.ShowHistory = value; Changed(nameof(ShowHistory)); } }
     }
 
-    public SpectrumAnalyzer.Services.OutputDevice? SelectedDevice
+    public OutputDevice? SelectedDevice
     {
         get => _selectedDevice;
         set
