@@ -111,7 +111,7 @@ internal sealed class SpectrumGlow
         }
         // The ambient colour is the level-weighted mean of the column colours. With no level it
         // falls back to the middle column's colour.
-        ambient = accumulated > 0.001f ? ambient / accumulated : _colors[80];
+        ambient = accumulated > 0.001f ? ambient / accumulated : _colors[Width / 2];
         AmbientColor = Color.FromRgb((byte)(ambient.X * 255), (byte)(ambient.Y * 255), (byte)(ambient.Z * 255));
         for (int index = 0; index < _source.Length; index++) _source[index] += ambient * (float)(profile.Ambient * light.Activity) * _edge[index];
         for (int row = 0; row < Height; row++) for (int column = 0; column < Width; column++)
