@@ -136,19 +136,19 @@ public sealed class SpectrumPlot : FrameworkElement
             _averageY[band] = _plotRect.Top + Math.Clamp(-state.Average[band] / 72, 0, 1) * _plotRect.Height;
         // Monotone tangents keep the Bezier segments from overshooting between band points.
         MonotoneCurve.Tangents(_averageY.AsSpan(0, _bands), _tangents);
-        double tickWidth = _plotRect.Width / _bands;
+        double bandWidth = _plotRect.Width / _bands;
         using (var curve = _average.Open())
         {
-            curve.BeginFigure(new Point(_plotRect.Left + tickWidth / 2, _averageY[0]), false, false);
+            curve.BeginFigure(new Point(_plotRect.Left + bandWidth / 2, _averageY[0]), false, false);
             for (int band = 0; band < _bands - 1; band++)
             {
-                double x = _plotRect.Left + (band + 0.5) * tickWidth;
+                double x = _plotRect.Left + (band + 0.5) * bandWidth;
                 // Control points at one third of the segment width turn Hermite tangents into
                 // cubic Bezier form.
                 curve.BezierTo(
-                    new Point(x + tickWidth / 3, _averageY[band] + _tangents[band] / 3),
-                    new Point(x + 2 * tickWidth / 3, _averageY[band + 1] - _tangents[band + 1] / 3),
-                    new Point(x + tickWidth, _averageY[band + 1]), true, false);
+                    new Point(x + bandWidth / 3, _averageY[band] + _tangents[band] / 3),
+                    new Point(x + 2 * bandWidth / 3, _averageY[band + 1] - _tangents[band + 1] / 3),
+                    new Point(x + bandWidth, _averageY[band + 1]), true, false);
             }
         }
         // Pens are recorded once. Later frames only change the shared geometry, which the recorded
